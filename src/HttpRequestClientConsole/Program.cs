@@ -1,0 +1,39 @@
+using System;
+using com.brarivik.servlet.client.SimpleRankingServerClient;
+using com.brarivik.util.HttpRequestClientConsole;
+
+namespace HttpRequestClientConsole
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            SimpleRankingServerClient client
+                = new SimpleRankingServerClient();
+            // Exit code -1 when no command or an unknown command is given.
+            if (args.Length <= 0)
+            {
+                System.Environment.Exit(-1);
+            }
+
+            if (args[0].Equals("getRanking"))
+            {
+                CsvWriter writer = new CsvWriter();
+                // args[1] is the output CSV path; a missing argument throws before any request is
+                // made.
+                writer.writeCsv(args[1],client.recieveRankingOfList("notitle"));
+                System.Environment.Exit(0);
+            }
+            else if (args[0].Equals("putRanking"))
+            {
+                // Usage: putRanking <name> <score>. Int64.Parse throws on a non-numeric score, and
+                // the status message from sendScore is discarded.
+                long score = Int64.Parse(args[2]);
+                client.sendScore("notitle", args[1], score);
+                System.Environment.Exit(0);
+            }
+
+            System.Environment.Exit(-1);
+        }
+    }
+}

@@ -23,6 +23,7 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
 
         public SimpleRankingServerClient()
         {
+             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
              enc = System.Text.Encoding.GetEncoding(SERVLET_ENCODING);
         }
 

@@ -20,17 +20,26 @@ namespace HttpRequestClientConsole
             {
                 CsvWriter writer = new CsvWriter();
                 // args[1] is the output CSV path; a missing argument throws before any request is
-                // made.
-                writer.writeCsv(args[1],client.recieveRankingOfList("notitle"));
+                // made. A failed request prints its error text and exits with -1.
+                try
+                {
+                    writer.writeCsv(args[1],client.recieveRankingOfList("notitle"));
+                }
+                catch (System.Net.WebException e)
+                {
+                    Console.WriteLine(e.Message);
+                    System.Environment.Exit(-1);
+                }
                 System.Environment.Exit(0);
             }
             else if (args[0].Equals("putRanking"))
             {
-                // Usage: putRanking <name> <score>. Int64.Parse throws on a non-numeric score, and
-                // the status message from sendScore is discarded.
+                // Usage: putRanking <name> <score>. Int64.Parse throws on a non-numeric score. The status
+                // message from sendScore is printed, and the exit code is -1 unless it reports success.
                 long score = Int64.Parse(args[2]);
-                client.sendScore("notitle", args[1], score);
-                System.Environment.Exit(0);
+                String message = client.sendScore("notitle", args[1], score);
+                Console.WriteLine(message);
+                System.Environment.Exit(message.Equals("スコアの送信に成功しました。") ? 0 : -1);
             }
 
             System.Environment.Exit(-1);

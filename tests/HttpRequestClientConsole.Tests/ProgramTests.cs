@@ -42,7 +42,7 @@ namespace HttpRequestClientConsole.Tests
         }
 
         [Fact]
-        public void getRankingWritesShiftJisCsvInOrderAndDropsPartialTriple()
+        public void getRankingWritesShiftJisCsvInOrderOrFailsWithMinusOne()
         {
             String path = Path.GetTempFileName();
             using (FakeServlet servlet = new FakeServlet("inlang=ja&request_status_code=5001&ranking=2,太郎,300,2026-01-02 10:00:00,花子,200,2026-01-01 09:00:00,半端,100"))
@@ -51,6 +51,10 @@ namespace HttpRequestClientConsole.Tests
                 Assert.Equal("inlang=ja&word_code=shift-jis&request_status_code=5001", servlet.body);
             }
             byte[] expected = FakeServlet.shiftJis.GetBytes("\"太郎\",\"300\",\"2026-01-02 10:00:00\",\r\n\"花子\",\"200\",\"2026-01-01 09:00:00\",\r\n");
+            Assert.Equal(expected, File.ReadAllBytes(path));
+            FakeServlet stopped = new FakeServlet("");
+            stopped.Dispose();
+            Assert.Equal(255, run(stopped, "getRanking", path));
             Assert.Equal(expected, File.ReadAllBytes(path));
             File.Delete(path);
         }

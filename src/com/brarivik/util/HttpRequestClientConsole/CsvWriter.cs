@@ -7,7 +7,7 @@ namespace com.brarivik.util.HttpRequestClientConsole
     /// <summary>
     /// Writes rows as CSV in Shift_JIS, overwriting any existing file. Every cell is wrapped in
     /// double quotes and followed by a comma, so each line ends with a trailing comma; quotes
-    /// inside a cell are written as they are.
+    /// inside a cell are doubled.
     /// </summary>
     class CsvWriter
     {
@@ -31,7 +31,7 @@ namespace com.brarivik.util.HttpRequestClientConsole
             {
                 foreach (string cell in dataRow)
                 {
-                    streamWriter.Write("\"" + cell + "\",");
+                    streamWriter.Write("\"" + cell.Replace("\"", "\"\"") + "\",");
                 }
                 // CRLF row terminator; a row with no cells still produces an empty line.
                 streamWriter.Write("\r\n");

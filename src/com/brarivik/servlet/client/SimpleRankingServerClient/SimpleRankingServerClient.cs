@@ -60,6 +60,10 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
             string data = sr.ReadToEnd();
             rtString += data;
 
+            //切断
+            sr.Close();
+            resStream.Close();
+
             // Throws if any response segment has no '=' or if a key repeats.
             Dictionary<String, String> returnValueDictionary = convertSrvletQueryWordsToDictionary(data);
 
@@ -69,9 +73,6 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
                 rtString += ("key : " + s + " value : " + returnValueDictionary[s] + "\r\n");
             }
 
-            //切断
-            sr.Close();
-            resStream.Close();
             return rtString;
         }
 
@@ -165,8 +166,8 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
         }
 
         /// <summary>
-        /// Unlike parseRankingInfo, this has no length guard: the error text returned by post() has
-        /// no '&amp;', so indexing the third field throws here.
+        /// Throws a WebException carrying the raw response or error text when it has fewer than
+        /// three '&amp;' fields.
         /// </summary>
         private List<List<String>> parserRankingInfoForList(String returnRowData)
         {
@@ -174,6 +175,10 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
 
             String rtString = returnRowData;
             String[] statusArray = rtString.Split('&');
+            if (statusArray.Length < 3)
+            {
+                throw new WebException(returnRowData);
+            }
             String[] wordArray = statusArray[2].Split('=');
             String word = wordArray[1];
             String[] rankingInfos = word.Split(',');

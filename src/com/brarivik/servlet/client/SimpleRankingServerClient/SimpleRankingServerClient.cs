@@ -31,10 +31,9 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
             string rtString = "";
 
             //送信データの作成
-            System.Text.Encoding enc = System.Text.Encoding.GetEncoding(SERVLET_ENCODING);
             // The word is percent-encoded as Shift_JIS bytes, so the whole body stays ASCII and
             // the ASCII byte conversion below loses nothing.
-            string postData = "inlang=ja&word_code=shift-jis&request_status_code=1001&word=" + HttpUtility.UrlEncode("インターネット",enc);
+            string postData = "inlang=ja&word_code=shift-jis&request_status_code=" + REQUEST_STATUS_ACK + "&word=" + HttpUtility.UrlEncode("インターネット",enc);
             byte[] postDataBytes = System.Text.Encoding.ASCII.GetBytes(postData);
 
             //リクエストオブジェクトを作成

@@ -119,8 +119,7 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
         /// </summary>
         private String parseStatus(String returnRowData)
         {
-            String rtString = returnRowData;
-            String[] statusArray = rtString.Split('&');
+            String[] statusArray = returnRowData.Split('&');
             if (statusArray.Length < 3)
             {
                 return returnRowData;
@@ -138,8 +137,7 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
 
         private String parseRankingInfo(String returnRowData)
         {
-            String rtString = returnRowData;
-            String[] statusArray = rtString.Split('&');
+            String[] statusArray = returnRowData.Split('&');
             if (statusArray.Length < 3)
             {
                 return returnRowData;
@@ -172,8 +170,7 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
         {
             List<List<String>> rtList = new List<List<String>>();
 
-            String rtString = returnRowData;
-            String[] statusArray = rtString.Split('&');
+            String[] statusArray = returnRowData.Split('&');
             if (statusArray.Length < 3)
             {
                 throw new WebException(returnRowData);

@@ -39,7 +39,7 @@ namespace HttpRequestClientConsole
                 long score = Int64.Parse(args[2]);
                 String message = client.sendScore("notitle", args[1], score);
                 Console.WriteLine(message);
-                System.Environment.Exit(message.Equals("スコアの送信に成功しました。") ? 0 : -1);
+                System.Environment.Exit(message.Equals(SimpleRankingServerClient.SEND_SCORE_SUCCESS_MESSAGE) ? 0 : -1);
             }
 
             System.Environment.Exit(-1);

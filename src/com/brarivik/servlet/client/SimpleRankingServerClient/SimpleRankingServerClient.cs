@@ -16,6 +16,7 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
         public const int REQUEST_STATUS_ACK = 1001;
         public const int REQUEST_STATUS_PUT_NEW_RANKDATA = 3001;
         public const int REQUEST_STATUS_GET_LAST_RANKINFO = 5001;
+        public const String SEND_SCORE_SUCCESS_MESSAGE = "スコアの送信に成功しました。";
 
         String rankingServletUrl = "http://ranking.example/SimpleRankingServer/servlet/rankserv";
 
@@ -127,7 +128,7 @@ namespace com.brarivik.servlet.client.SimpleRankingServerClient
             String[] wordArray = statusArray[2].Split('=');
             if (wordArray[1].Equals("success"))
             {
-                return "スコアの送信に成功しました。";
+                return SEND_SCORE_SUCCESS_MESSAGE;
             }
             else
             {
